@@ -211,7 +211,7 @@ namespace ATFirmwareUpgrade
                         Read(250);
                         readStringLength = m_readString.Length;
                     }
-                    else if (m_readString.IndexOf("Login failed") >= 0 || m_readString.IndexOf("") >= 0 || m_readString.IndexOf("Attempts left : 0") >= 0)
+                    else if (m_readString.IndexOf("Login failed") >= 0 || m_readString.IndexOf("Attempts left : 0") >= 0)
                     {
                         throw new Exception("Device locked, please try again in 10 minutes.");
                     }
@@ -342,6 +342,12 @@ namespace ATFirmwareUpgrade
             }
         }
 
+        string ReadExisting()
+        {
+            // Mono's SerialPort.ReadExisting() waits ReadTimeout and throws when nothing has arrived
+            return (m_comport.BytesToRead > 0) ? m_comport.ReadExisting() : "";
+        }
+
         bool ReadOk(int timeout)
         {
 			bool successful = false;
@@ -352,7 +358,7 @@ namespace ATFirmwareUpgrade
                 m_readString = "";
                 while (true)
                 {
-                    string temp = m_comport.ReadExisting();
+                    string temp = ReadExisting();
                     if (temp.Length > 0)
                     {
                         m_readString += temp;
@@ -386,7 +392,7 @@ namespace ATFirmwareUpgrade
                 m_readString = "";
 				while (true)
                 {
-                    string temp = m_comport.ReadExisting();
+                    string temp = ReadExisting();
                     if (temp.Length > 0)
                     {
                         m_readString += temp;
@@ -422,7 +428,7 @@ namespace ATFirmwareUpgrade
                 m_readString = "";
                 while (true)
                 {
-                    string temp = m_comport.ReadExisting();
+                    string temp = ReadExisting();
                     if (temp.Length > 0)
                     {
                         m_readString += temp;
@@ -511,7 +517,7 @@ namespace ATFirmwareUpgrade
                 m_readString = "";
                 while (true)
                 {
-                    string temp = m_comport.ReadExisting();
+                    string temp = ReadExisting();
                     if (temp.Length > 0)
                     {
                         m_readString += temp;
