@@ -50,7 +50,7 @@ namespace ATFirmwareUpgrade
             this.txtPassword.Name = "txtPassword";
             this.txtPassword.Size = new System.Drawing.Size(260, 20);
             this.txtPassword.TabIndex = 1;
-            this.txtPassword.UseSystemPasswordChar = true;
+            this.txtPassword.PasswordChar = '*';
             // 
             // btnOK
             // 
