@@ -11,6 +11,7 @@ import os
 import pty
 import select
 import signal
+import sys
 import termios
 import time
 import tty
@@ -46,7 +47,7 @@ class Modem:
         self.last = time.monotonic()
 
     def send(self, text):
-        os.write(self.master, text.encode('latin-1') if isinstance(text, str) else text)
+        os.write(self.master, text.encode('latin-1'))
 
     def program_rate(self):
         return RATES.get(termios.tcgetattr(self.slave)[5])
@@ -191,7 +192,7 @@ def main():
     if os.path.lexists(args.link):
         os.remove(args.link)
     os.symlink(os.ttyname(slave), args.link)
-    signal.signal(signal.SIGTERM, lambda *_: exit(0))
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     modem = Modem(args, master, slave)
     try:
         while True:
