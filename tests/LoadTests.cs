@@ -8,7 +8,7 @@ namespace ATFirmwareUpgrade.Tests
 {
 	public class LoadTests
 	{
-		static byte[] Random(int length)
+		static byte[] RandomBytes(int length)
 		{
 			byte[] bytes = new byte[length];
 			new Random().NextBytes(bytes);
@@ -20,7 +20,7 @@ namespace ATFirmwareUpgrade.Tests
 		/// </summary>
 		static byte[] Image(int kind, bool rightHash)
 		{
-			byte[] image = Random(MHCoderLite.MHCoderLite.MAX_DATA_SIZE[kind]);
+			byte[] image = RandomBytes(MHCoderLite.MHCoderLite.MAX_DATA_SIZE[kind]);
 			int block = MHCoderLite.MHCoderLite.BLOCK_SIZE;
 			byte[] data = image.Take(image.Length - 2 * block).Concat(image.Skip(image.Length - block)).ToArray();
 			byte[] hash = new MD2().ComputeHash(data, data.Length);
@@ -37,7 +37,7 @@ namespace ATFirmwareUpgrade.Tests
 		{
 			using (Modem modem = new Modem(""))
 			{
-				byte[] firmware = Random(3 * 256 + 100);
+				byte[] firmware = RandomBytes(3 * 256 + 100);
 				Ui ui = Ui.Load(modem.Port, modem.Write("firmware.bin", firmware));
 
 				Assert.Equal("Load Firmware Succeeded", ui.Status);
@@ -67,7 +67,7 @@ namespace ATFirmwareUpgrade.Tests
 		{
 			using (Modem modem = new Modem("--model p2400"))
 			{
-				byte[] wrongSize = Random(MHCoderLite.MHCoderLite.MAX_DATA_SIZE[0] + 1);
+				byte[] wrongSize = RandomBytes(MHCoderLite.MHCoderLite.MAX_DATA_SIZE[0] + 1);
 				Ui ui = Ui.Load(modem.Port, modem.Write("size.img", wrongSize));
 				Assert.Equal("Load Firmware FAILED", ui.Status);
 				Assert.StartsWith("Load Firmware FAILED: File size invalid.", Assert.Single(ui.Dialogs));
@@ -80,7 +80,7 @@ namespace ATFirmwareUpgrade.Tests
 				Assert.Equal("Load Firmware FAILED", ui.Status);
 				Assert.Equal(string.Format("Load Firmware FAILED: Filesize '{0}' and Connected Device 'p2400' mismatch.", MHCoderLite.MHCoderLite.MAX_DATA_SIZE[0]), Assert.Single(ui.Dialogs));
 
-				ui = Ui.Load(Path.Combine(modem.Folder, "ttyNONE"), modem.Write("firmware.bin", Random(256)));
+				ui = Ui.Load(Path.Combine(modem.Folder, "ttyNONE"), modem.Write("firmware.bin", RandomBytes(256)));
 				Assert.Equal("Load Firmware FAILED", ui.Status);
 				Assert.StartsWith("Load Firmware FAILED: ", Assert.Single(ui.Dialogs));
 				Assert.False(File.Exists(modem.Image));
@@ -92,7 +92,7 @@ namespace ATFirmwareUpgrade.Tests
 		{
 			using (Modem modem = new Modem(""))
 			{
-				Ui ui = Ui.Load(modem.Port, modem.Write("firmware.bin", Random(40 * 256)), delay: 100, cancel: true);
+				Ui ui = Ui.Load(modem.Port, modem.Write("firmware.bin", RandomBytes(40 * 256)), delay: 100, cancel: true);
 
 				Assert.Equal("Load Firmware Cancelled", ui.Status);
 				Assert.False(File.Exists(modem.Image));

@@ -92,7 +92,7 @@ namespace ATFirmwareUpgrade.Tests
 				{
 					if (cancel && "Cancel" == load.Text && "Loading Firmware..." == status.Text)
 					{
-				load.PerformClick();
+						load.PerformClick();
 					}
 					foreach (Form dialog in Application.OpenForms.Cast<Form>().ToArray())
 					{
