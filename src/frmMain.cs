@@ -146,6 +146,7 @@ namespace ATFirmwareUpgrade
                 bgwLoad.CancelAsync();
                 gbSerial.Enabled = false;
                 gbFirmware.Enabled = false;
+                btnLoad.Enabled = false;
                 btnLoad.Text = "Load";
             }
         }
@@ -202,6 +203,10 @@ namespace ATFirmwareUpgrade
                             Read(250);
                             readStringLength = m_readString.Length;
                         }
+                        else
+                        {
+                            throw new Exception("Login cancelled.");
+                        }
                     }
                     else if (m_readString.IndexOf("***") >= 0)
                     {
@@ -248,7 +253,7 @@ namespace ATFirmwareUpgrade
             else
             {
                 int tmp = m_readString.IndexOf("OK", 0);
-                if (tmp <= 0)
+                if (tmp < 0)
                     successful = false;
             }
 
@@ -586,6 +591,7 @@ namespace ATFirmwareUpgrade
                     if (-1 == dataArrayIndex)
                     {
                         e.Result = "File size invalid.\nPlease ensure the file is correct.";
+                        fileStream.Close();
                         return;
                     }
 
@@ -602,6 +608,7 @@ namespace ATFirmwareUpgrade
                         if (hash[n] != actualHash[n])
                         {
                             e.Result = "File is corrupted, it failed the hash check.";
+                            fileStream.Close();
                             return;
                         }
                     }
@@ -883,7 +890,7 @@ namespace ATFirmwareUpgrade
                                 try
                                 {
                                     string version = Regex.Match(m_readString.Substring(4), @"\d+(?:\.\d+)?").Value;
-                                    double versionNumber = double.Parse(version);
+                                    double versionNumber = double.Parse(version, System.Globalization.CultureInfo.InvariantCulture);
                                     if (versionNumber >= 1.05)
                                     {
                                         bThisFwMessageWaitForError = true;
@@ -1095,6 +1102,11 @@ namespace ATFirmwareUpgrade
                 slStatus.Text = "Load Firmware Cancelled";
                 pbStatus.Value = 0;
             }
+            else if (null != e.Error)
+            {
+                slStatus.Text = "Load Firmware FAILED";
+                MessageBox.Show(this, e.Error.Message, "Load Firmware FAILED");
+            }
             else if (null != e.Result)
             {
 				slStatus.Text = "Load Firmware FAILED";
@@ -1120,6 +1132,7 @@ namespace ATFirmwareUpgrade
 
             gbSerial.Enabled = true;
             gbFirmware.Enabled = true;
+            btnLoad.Enabled = true;
             btnLoad.Text = "Load";
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using MHCoderLite;
@@ -63,6 +64,27 @@ namespace ATFirmwareUpgrade.Tests
 		}
 
 		[Fact]
+		public void ReadsTheVersionWhateverTheCulture()
+		{
+			CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
+			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				using (Modem modem = new Modem("--model p900 --version 1.04"))
+				{
+					Ui ui = Ui.Load(modem.Port, modem.Write("firmware.img", Image(0, true)));
+
+					Assert.Equal("Load Firmware Succeeded", ui.Status);
+					Assert.Empty(ui.Dialogs);
+				}
+			}
+			finally
+			{
+				CultureInfo.DefaultThreadCurrentCulture = culture;
+			}
+		}
+
+		[Fact]
 		public void FailsWithTheReason()
 		{
 			using (Modem modem = new Modem("--model p2400"))
@@ -84,12 +106,23 @@ namespace ATFirmwareUpgrade.Tests
 				Assert.Equal("Load Firmware FAILED", ui.Status);
 				Assert.StartsWith("Load Firmware FAILED: ", Assert.Single(ui.Dialogs));
 				Assert.False(File.Exists(modem.Image));
+
+				ui = Ui.Load("", modem.Write("firmware.bin", RandomBytes(256)));
+				Assert.Equal("Load Firmware FAILED", ui.Status);
+				Assert.StartsWith("Load Firmware FAILED: ", Assert.Single(ui.Dialogs));
 			}
 		}
 
 		[Fact]
-		public void CancelsDuringTheUpload()
+		public void CancelsAtTheLoginOrDuringTheUpload()
 		{
+			using (Modem modem = new Modem("--data --password secret"))
+			{
+				Ui ui = Ui.Load(modem.Port, modem.Write("firmware.bin", RandomBytes(256)));
+
+				Assert.Equal("Load Firmware Cancelled", ui.Status);
+				Assert.EndsWith("Login cancelled.", Assert.Single(ui.Dialogs));
+			}
 			using (Modem modem = new Modem(""))
 			{
 				Ui ui = Ui.Load(modem.Port, modem.Write("firmware.bin", RandomBytes(40 * 256)), delay: 100, cancel: true);

@@ -93,6 +93,7 @@ namespace ATFirmwareUpgrade.Tests
 					if (cancel && "Cancel" == load.Text && "Loading Firmware..." == status.Text)
 					{
 						load.PerformClick();
+						load.PerformClick(); // Load again before the load has ended
 					}
 					foreach (Form dialog in Application.OpenForms.Cast<Form>().ToArray())
 					{
@@ -105,7 +106,7 @@ namespace ATFirmwareUpgrade.Tests
 							dialog.BeginInvoke((MethodInvoker)delegate
 							{
 								Field<TextBox>(dialog, "txtPassword").Text = password;
-								Field<Button>(dialog, "btnOK").PerformClick();
+								Field<Button>(dialog, null == password ? "btnCancel" : "btnOK").PerformClick();
 							});
 						}
 						else if ("MessageBoxForm" == dialog.GetType().Name)
