@@ -169,21 +169,14 @@ namespace ATFirmwareUpgrade
 			m_comport.DiscardOutBuffer();
             m_comport.DiscardInBuffer();
             System.Threading.Thread.Sleep(1200);
-            command[commandLength] = "+";
-            commandLine = command[commandLength];
-            SendData(commandLine);
+            SendData("+");
             System.Threading.Thread.Sleep(200);
-            command[commandLength] = "+";
-            commandLine = command[commandLength];
-            SendData(commandLine);
+            SendData("+");
             System.Threading.Thread.Sleep(200);
-            command[commandLength] = "+";
-            commandLine = command[commandLength];
-            SendData(commandLine);
+            SendData("+");
             System.Threading.Thread.Sleep(1200);
 
             successful = Read(250);
-            readStringLength = 0;
             readStringLength = m_readString.Length;
             if (readStringLength > 0)
             {
@@ -192,9 +185,8 @@ namespace ATFirmwareUpgrade
                     if (m_readString.IndexOf("Login Password") >= 0)
                     {
                         int indexFound = m_readString.IndexOf("Attempts left :");
-                        string strTemp;
-                        strTemp = m_readString.Substring(indexFound + 16, 1);
-                        frmLogin frmLoginPopup = new frmLogin("Login required, attempts left : " + strTemp);
+                        string attemptsLeft = m_readString.Substring(indexFound + 16, 1);
+                        frmLogin frmLoginPopup = new frmLogin("Login required, attempts left : " + attemptsLeft);
                         if (DialogResult.OK == frmLoginPopup.ShowDialog())
                         {
                             string password = frmLoginPopup.Password + "\r";
@@ -210,8 +202,7 @@ namespace ATFirmwareUpgrade
                     }
                     else if (m_readString.IndexOf("***") >= 0)
                     {
-                        string CR = "\r";
-                        SendData(CR);
+                        SendData("\r");
                         System.Threading.Thread.Sleep(100);
                         Read(250);
                         readStringLength = m_readString.Length;
@@ -246,14 +237,12 @@ namespace ATFirmwareUpgrade
             System.Threading.Thread.Sleep(100);
 
             successful = Read(250);
-            readStringLength = 0;
             readStringLength = m_readString.Length;
             if (readStringLength <= 0)
                 successful = false;
             else
             {
-                int tmp = m_readString.IndexOf("OK", 0);
-                if (tmp < 0)
+                if (m_readString.IndexOf("OK", 0) < 0)
                     successful = false;
             }
 
@@ -477,14 +466,11 @@ namespace ATFirmwareUpgrade
             {
                 successful = Read(waitTime);
 
-                int readStringLength = 0;
-                readStringLength = m_readString.Length;
-                if (readStringLength <= 0)
+                if (m_readString.Length <= 0)
                     successful = false;
                 else
                 {
-                    int tmp = m_readString.IndexOf("OK", 0);
-                    if (tmp < 0)
+                    if (m_readString.IndexOf("OK", 0) < 0)
                         successful = false;
                 }
             }
@@ -498,14 +484,11 @@ namespace ATFirmwareUpgrade
 
             successful = Read(waitTime);
 
-            int readStringLength = 0;
-            readStringLength = m_readString.Length;
-            if (readStringLength <= 0)
+            if (m_readString.Length <= 0)
                 successful = false;
             else
             {
-                int tmp = m_readString.IndexOf("ERROR", 0);
-                if (tmp < 0)
+                if (m_readString.IndexOf("ERROR", 0) < 0)
                     successful = false;
             }
 
@@ -1077,7 +1060,7 @@ namespace ATFirmwareUpgrade
 
         private void bgwLoad_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            Console.WriteLine((string)e.UserState);
+            Console.WriteLine(e.UserState);
             if (-1 == e.ProgressPercentage)
             {
                 lblStatus.Text = (string)e.UserState;
